@@ -241,14 +241,16 @@ public static class LocalAdminEndpoints
                 // behind it. The five-minute lease gives the runner the same envelope shape as
                 // queued work.
                 var result = await runner.RunAsync(model, new WorkEnvelope(
+                    AssignmentId: 0,
                     RequestId: 0,
-                    JobId: 0,
-                    AttemptNo: 1,
-                    LeaseExpiresAtUtc: DateTime.UtcNow.AddMinutes(5),
-                    Mode: "local-test",
+                    AttemptNumber: 1,
+                    LeaseExpiresAt: DateTime.UtcNow.AddMinutes(5),
+                    LeaseToken: string.Empty,
                     ModelId: model.ModelId,
                     ModelKey: model.ModelKey,
-                    Request: System.Text.Json.JsonSerializer.Serialize(new { prompt = request.Prompt.Trim() })), cancellationToken);
+                    PromptJson: System.Text.Json.JsonSerializer.Serialize(new { prompt = request.Prompt.Trim() }),
+                    ParametersJson: "{}",
+                    MetadataJson: """{"mode":"local-test"}"""), cancellationToken);
                 stopwatch.Stop();
 
                 // Runners that return a "content" property have it unwrapped to plain text. Any

@@ -68,11 +68,11 @@ client.BaseAddress = new Uri(options.BaseUrl);
 // health check.
 client.Timeout = TimeSpan.FromSeconds(2);
 });
-builder.Services.AddHttpClient<ArtifactDownloadManager>(client =>
+builder.Services.AddHttpClient("ArtifactDownloads", client =>
 {
 client.Timeout = Timeout.InfiniteTimeSpan;
 });
-builder.Services.AddHttpClient<LmStudioHealthClient>((services, client) =>
+builder.Services.AddHttpClient<LmStudioInferenceRunner>((services, client) =>
 {
 var options = services.GetRequiredService<IOptions<LmStudioOptions>>().Value;
 client.BaseAddress = new Uri(options.BaseUrl);
@@ -90,69 +90,31 @@ var options = services.GetRequiredService<IOptions<ComfyUiOptions>>().Value;
 client.BaseAddress = new Uri(options.BaseUrl);
 client.Timeout = TimeSpan.FromSeconds(3);
 });
-builder.Services.AddHttpClient<OllamaHealthClient>();
-builder.Services.AddHttpClient<LmStudioInferenceRunner>();
-builder.Services.AddHttpClient<ModelDiscoveryService>();
-builder.Services.AddHttpClient<WorkerRegistrationService>();
-builder.Services.AddHttpClient<LocalApiActionClient>();
 builder.Services.AddHttpClient<WorkerUpdateService>();
-builder.Services.AddHttpClient<WorkerSelfUpdateService>();
-builder.Services.AddHttpClient<AgentProcessService>();
-// LlamaCppInferenceRunner is also a typed HTTP client above; this singleton registration comes
-// later and replaces that transient one for direct resolution.
+builder.Services.AddSingleton<WorkerUpdateService>();
 builder.Services.AddSingleton<OllamaInferenceRunner>();
-builder.Services.AddSingleton<LlamaCppInferenceRunner>();
-builder.Services.AddSingleton<InferenceRunnerFactory>();
-builder.Services.AddSingleton<WorkerWaitService>();
+builder.Services.AddSingleton<InferenceRunnerResolver>();
 builder.Services.AddSingleton<SystemMonitorService>();
-builder.Services.AddSingleton<ProcessTreeService>();
-builder.Services.AddSingleton<LocalApiSecurity>();
-builder.Services.AddSingleton<WorkerCommandService>();
-builder.Services.AddSingleton<TaskAbortService>();
-builder.Services.AddSingleton<WorkerLogService>();
-builder.Services.AddSingleton<WorkerRuntimeDiagnosticsService>();
-builder.Services.AddSingleton<WorkerDiagnosticsService>();
-builder.Services.AddSingleton<WorkerDesktopNotificationService>();
-builder.Services.AddSingleton<WorkerSupportBundleService>();
-builder.Services.AddSingleton<ComfyUiPatchValidationService>();
-builder.Services.AddSingleton<DiskCleanupService>();
-builder.Services.AddSingleton<WorkerAutomationService>();
-builder.Services.AddSingleton<ValidationScenarioProducer>();
-builder.Services.AddSingleton<ServiceLifecycleService>();
-builder.Services.AddSingleton<ProcessRunner>();
-builder.Services.AddSingleton<ComfyUiProcessService>();
-builder.Services.AddSingleton<ComfyUiManagedService>();
-builder.Services.AddSingleton<AgentPackageUpdateService>();
-builder.Services.AddSingleton<ModelArtifactService>();
-builder.Services.AddSingleton<OllamaPullService>();
-builder.Services.AddSingleton<OllamaCustomCodeService>();
-builder.Services.AddSingleton<DockerSandboxService>();
-builder.Services.AddSingleton<ScriptExecutionService>();
-builder.Services.AddSingleton<CrawlerService>();
-builder.Services.AddSingleton<WorkerSnapshotService>();
-builder.Services.AddSingleton<WorkerInstallerService>();
-builder.Services.AddSingleton<NotificationService>();
-builder.Services.AddSingleton<QueryLogScanner>();
-builder.Services.AddHttpClient<OcrService>();
-builder.Services.AddHttpClient<ConvertClient>();
-builder.Services.AddSingleton<FileAssetService>();
+builder.Services.AddSingleton<ArtifactDownloadManager>();
+builder.Services.AddSingleton<LocalDashboardService>();
+builder.Services.AddSingleton<LocalUserSettingsStore>();
+builder.Services.AddSingleton<WindowsStartupService>();
+builder.Services.AddSingleton<OllamaModelManager>();
+builder.Services.AddSingleton<LlamaCppRuntimeManager>();
+builder.Services.AddSingleton<ComfyUiRuntimeManager>();
+builder.Services.AddSingleton<ComfyUiImageGenerationProvider>();
+builder.Services.AddSingleton<ComfyUiAudioGenerationProvider>();
+builder.Services.AddSingleton<AgentRuntimeState>();
+builder.Services.AddSingleton<AvailabilityScheduler>();
 // Three registrations of the same interface: resolving IEnumerable<IInferenceRunner> yields all
 // three in this order, while a single IInferenceRunner resolves to the last one (LM Studio). Each
-// forwards to the concrete singleton, so both lookups share one instance.
+// forwarding registration is a singleton, so both lookups share one instance.
 builder.Services.AddSingleton<IInferenceRunner>(services => services.GetRequiredService<OllamaInferenceRunner>());
 builder.Services.AddSingleton<IInferenceRunner>(services => services.GetRequiredService<LlamaCppInferenceRunner>());
 builder.Services.AddSingleton<IInferenceRunner>(services => services.GetRequiredService<LmStudioInferenceRunner>());
 // Forwarding to the container instance keeps one ArtifactDownloadManager, which both serves as the
 // hosted service and is what other services inject.
 builder.Services.AddHostedService(services => services.GetRequiredService<ArtifactDownloadManager>());
-builder.Services.AddHostedService<ValidationScenarioProducer>();
-builder.Services.AddHostedService<ModelArtifactService>();
-builder.Services.AddHostedService<OllamaPullService>();
-builder.Services.AddHostedService<OllamaCustomCodeService>();
-builder.Services.AddHostedService<CrawlerService>();
-builder.Services.AddHostedService<AgentPackageUpdateService>();
-builder.Services.AddHostedService<ComfyUiManagedService>();
-builder.Services.AddHostedService<WorkerAutomationService>();
 // Same forwarding as above, so the typed-client WorkerUpdateService that callers inject is the one
 // that runs in the background.
 builder.Services.AddHostedService(services => services.GetRequiredService<WorkerUpdateService>());
@@ -179,6 +141,8 @@ app.Use(async (context, next) =>
 
     await next();
 });
+
+LocalAdminEndpoints.Map(app);
 
 app.MapGet("/healthz", () => Results.Ok(new { status = "Healthy", service = "AIWorkerService", utcTime = DateTime.UtcNow }));
 
