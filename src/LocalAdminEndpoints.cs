@@ -130,11 +130,19 @@ public static class LocalAdminEndpoints
                 var identity = await dashboard.RequireIdentityAsync(cancellationToken);
                 // The download runs in the background and the handler returns at once with 202 and
                 // a snapshot. The client polls /local-api/downloads/current for progress.
-                var snapshot = artifactDownloads.StartDownload(
-                    model.ModelId,
-                    model.ModelKey,
-                    token => api.GetArtifactDownloadTicketAsync(identity, model.ModelId, token));
-                return Results.Accepted("/local-api/downloads/current", snapshot);
+                try
+                {
+                    var snapshot = artifactDownloads.StartDownload(
+                        model.ModelId,
+                        model.ModelKey,
+                        token => api.GetArtifactDownloadTicketAsync(identity, model.ModelId, token));
+                    return Results.Accepted("/local-api/downloads/current", snapshot);
+                }
+                catch (InvalidOperationException exception)
+                {
+                    // Only one download runs at a time.
+                    return Results.Conflict(new { exception.Message });
+                }
             }
             catch (KeyNotFoundException exception)
             {

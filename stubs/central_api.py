@@ -14,6 +14,8 @@ from datetime import datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, unquote, urlsplit
 
+from stub_http import read_body
+
 CHUNK_BYTES = 64 * 1024
 CHUNK_PAUSE_SECONDS = 0.02  # pause after each served chunk, so big downloads take a moment
 MAXIMUM_ATTEMPTS = 3
@@ -381,19 +383,6 @@ class Handler(BaseHTTPRequestHandler):
     def do_PUT(self): self.dispatch("PUT")
     def do_DELETE(self): self.dispatch("DELETE")
 
-    def read_body(self):  # the .NET client sends JSON bodies with chunked transfer encoding
-        if "chunked" not in self.headers.get("Transfer-Encoding", "").lower():
-            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        parts = []
-        while True:
-            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-            if size == 0:
-                while self.rfile.readline() not in (b"\r\n", b"\n", b""):
-                    pass
-                return b"".join(parts)
-            parts.append(self.rfile.read(size))
-            self.rfile.readline()
-
     def json(self):
         try:
             body = json.loads(self.raw) if self.raw.strip() else None
@@ -419,7 +408,7 @@ class Handler(BaseHTTPRequestHandler):
     def dispatch(self, method):
         self.w = self.a = self.req = None
         try:
-            self.raw = self.read_body()
+            self.raw = read_body(self)
             url = urlsplit(self.path)
             path, self.query = url.path.strip("/"), parse_qs(url.query)
             if method == "GET" and path.startswith("files/"):

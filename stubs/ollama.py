@@ -7,6 +7,8 @@ Endpoints: GET /api/tags, POST /api/pull, POST /api/chat.
 import argparse, datetime, hashlib, json, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
+from stub_http import read_body
+
 
 def tag(n):
     n = (n or "").strip()
@@ -36,8 +38,7 @@ class H(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def body(self):
-        n = int(self.headers.get("Content-Length") or 0)
-        raw = self.rfile.read(n) if n else b""
+        raw = read_body(self)
         return json.loads(raw or b"{}")
 
     def do_GET(self):

@@ -12,6 +12,10 @@ from array import array
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
+# The shared body reader sits one folder up, beside the other stand-ins.
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
+from stub_http import read_body  # noqa: E402
+
 KNOWN = {"CheckpointLoaderSimple", "CLIPTextEncode", "EmptyLatentImage", "KSampler", "VAEDecode",
          "SaveImage", "EmptyLatentAudio", "VAEDecodeAudio", "SaveAudio", "CLIPLoader"}
 SAVERS = {"SaveImage": ("images", "VAEDecode", "EmptyLatentImage", ".png"),
@@ -180,7 +184,7 @@ class H(BaseHTTPRequestHandler):
         if urlparse(self.path).path != "/prompt":
             return self.send(404, {"error": "not found"})
         try:
-            req = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+            req = json.loads(read_body(self) or b"{}")
             g = req["prompt"]
             assert isinstance(g, dict) and g and all(isinstance(n, dict) for n in g.values())
         except Exception:
