@@ -442,6 +442,8 @@ public sealed class ArtifactDownloadManager : IHostedService, IDisposable
     {
         _downloadCancellation?.Cancel();
         _downloadCancellation?.Dispose();
+        // The instance is also handed out as a hosted service, so the container disposes it twice.
+        _downloadCancellation = null;
     }
 
     private sealed class ArtifactDownloadState
