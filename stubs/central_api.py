@@ -11,10 +11,9 @@ It prints "central_api listening on http://127.0.0.1:5599/" when ready and serve
 """
 import argparse, hashlib, json, os, re, secrets, threading, time
 from datetime import datetime, timedelta, timezone
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, unquote, urlsplit
 
-from stub_http import read_body
+from stub_http import StubHandler, read_body, serve
 
 CHUNK_BYTES = 64 * 1024
 CHUNK_PAUSE_SECONDS = 0.02  # pause after each served chunk, so big downloads take a moment
@@ -371,12 +370,8 @@ ROUTES = [  # (method, path pattern, handler); WORKER/ASSIGNMENT routes are auth
 ]
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(StubHandler):
     s = None  # the State, set in main()
-
-    def log_message(self, *args):
-        pass
 
     def do_GET(self): self.dispatch("GET")
     def do_POST(self): self.dispatch("POST")
@@ -504,13 +499,7 @@ def main():
     if bool(args.release) != bool(args.release_version):
         parser.error("--release and --release-version go together")
     Handler.s = State(args)
-    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.daemon_threads = True
-    print(f"central_api listening on http://127.0.0.1:{args.port}/", flush=True)
-    try:
-        server.serve_forever()
-    except KeyboardInterrupt:
-        pass
+    serve(Handler, "127.0.0.1", args.port, "central_api")
 
 
 if __name__ == "__main__":

@@ -5,9 +5,8 @@ Start: python3 stubs/ollama.py [--host 127.0.0.1] [--port 11434]
 Endpoints: GET /api/tags, POST /api/pull, POST /api/chat.
 """
 import argparse, datetime, hashlib, json, threading, time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-from stub_http import read_body
+from stub_http import StubHandler, read_body, serve
 
 
 def tag(n):
@@ -23,20 +22,7 @@ STATE = {"known": set(), "installed": {}}
 LOCK = threading.Lock()
 
 
-class H(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-
-    def log_message(self, *a):
-        pass
-
-    def send(self, code, obj, ctype="application/json"):
-        body = obj if isinstance(obj, bytes) else json.dumps(obj).encode()
-        self.send_response(code)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
+class H(StubHandler):
     def body(self):
         raw = read_body(self)
         return json.loads(raw or b"{}")
@@ -121,13 +107,7 @@ def main():
     split = lambda s: [tag(x) for x in s.split(",") if x.strip()]
     STATE["installed"] = {n: now() for n in split(a.installed)}
     STATE["known"] = set(split(a.known)) | set(STATE["installed"])
-    srv = ThreadingHTTPServer((a.host, a.port), H)
-    srv.daemon_threads = True
-    print("ollama listening on http://%s:%d/" % (a.host, srv.server_address[1]), flush=True)
-    try:
-        srv.serve_forever()
-    except KeyboardInterrupt:
-        pass
+    serve(H, a.host, a.port, "ollama")
 
 
 if __name__ == "__main__":

@@ -9,12 +9,11 @@ Audio:  SaveAudio <- VAEDecodeAudio <- KSampler <- EmptyLatentAudio  (mono 16-bi
 """
 import argparse, hashlib, json, math, os, platform, re, struct, sys, threading, time, uuid, wave, zlib
 from array import array
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
 # The shared body reader sits one folder up, beside the other stand-ins.
 sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.abspath(__file__))))
-from stub_http import read_body  # noqa: E402
+from stub_http import StubHandler, read_body, serve  # noqa: E402
 
 KNOWN = {"CheckpointLoaderSimple", "CLIPTextEncode", "EmptyLatentImage", "KSampler", "VAEDecode",
          "SaveImage", "EmptyLatentAudio", "VAEDecodeAudio", "SaveAudio", "CLIPLoader"}
@@ -135,20 +134,7 @@ def execute(number, pid, g, outs):
         HISTORY[pid] = {"prompt": [number, pid, g, {}, outs], "outputs": result, "status": status}
 
 
-class H(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-
-    def log_message(self, *a):
-        pass
-
-    def send(self, code, obj, ctype="application/json"):
-        body = obj if isinstance(obj, bytes) else json.dumps(obj).encode()
-        self.send_response(code)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
+class H(StubHandler):
     def do_GET(self):
         u = urlparse(self.path)
         if u.path == "/system_stats":
@@ -216,13 +202,7 @@ def main():
     ap.add_argument("--output-directory", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "output"))
     a, _ = ap.parse_known_args()
     OUT["dir"] = os.path.abspath(a.output_directory)
-    srv = ThreadingHTTPServer((a.listen, a.port), H)
-    srv.daemon_threads = True
-    print("comfyui listening on http://%s:%d/" % (a.listen, srv.server_address[1]), flush=True)
-    try:
-        srv.serve_forever()
-    except KeyboardInterrupt:
-        pass
+    serve(H, a.listen, a.port, "comfyui")
 
 
 if __name__ == "__main__":
