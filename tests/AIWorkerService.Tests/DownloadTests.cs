@@ -15,7 +15,7 @@ public sealed class DownloadTests
     [Fact]
     public async Task Llama_cpp_model_download_lands_with_the_approved_hash()
     {
-        var artifact = CreateFile("tiny-model.gguf", 2_000_000);
+        var artifact = CreateFile("tiny-model.gguf", 4_000_000);
         using var central = Stub.Central("--artifact", artifact);
         using var host = new WorkerHost(central);
         await WorkerHost.Eventually(async () => (await host.DashboardAsync()).GetProperty("workerId").ValueKind == JsonValueKind.Number);
