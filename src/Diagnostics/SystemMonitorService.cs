@@ -13,6 +13,9 @@ public sealed class SystemMonitorService
 {
     private const decimal BytesPerGb = 1073741824m;
 
+    // The GPUs do not change while the worker runs, so nvidia-smi is asked once.
+    private Task<IReadOnlyList<GpuSnapshot>>? _gpus;
+
     public async Task<HardwareSnapshot> GetHardwareSnapshotAsync(CancellationToken cancellationToken)
     {
         var memory = GC.GetGCMemoryInfo();
@@ -20,7 +23,7 @@ public sealed class SystemMonitorService
             Environment.ProcessorCount,
             RuntimeInformation.OSArchitecture.ToString(),
             Math.Round(memory.TotalAvailableMemoryBytes / BytesPerGb, 1),
-            await ReadGpusAsync(cancellationToken),
+            await (_gpus ??= ReadGpusAsync(CancellationToken.None)).WaitAsync(cancellationToken),
             DateTimeOffset.UtcNow);
     }
 

@@ -73,8 +73,7 @@ public sealed class LocalDashboardService(
             throw new ArgumentException("An account API key is required.", nameof(apiKey));
         }
 
-        var identity = WorkerState.Identity
-            ?? throw new InvalidOperationException("This worker is not enrolled yet.");
+        var identity = RequireEnrolled();
         var account = await api.VerifyAccountAsync(apiKey.Trim(), cancellationToken);
         await api.LinkWorkerAccountAsync(identity, apiKey.Trim(), cancellationToken);
         return await settingsStore.SetLinkedAccountAsync(account.Email, account.ClientId, cancellationToken);
@@ -85,8 +84,7 @@ public sealed class LocalDashboardService(
 
     public async Task<LocalModelOptions> ResolveDownloadableModelAsync(int modelId, CancellationToken cancellationToken)
     {
-        var identity = WorkerState.Identity
-            ?? throw new InvalidOperationException("This worker is not enrolled yet.");
+        var identity = RequireEnrolled();
         var catalogue = await api.GetModelsAsync(identity, cancellationToken);
         var item = catalogue.FirstOrDefault(model => model.ModelId == modelId)
             ?? throw new KeyNotFoundException($"Model {modelId} is not in the catalogue.");
@@ -96,13 +94,15 @@ public sealed class LocalDashboardService(
 
     public async Task<WorkerIdentity> RequireIdentityAsync(CancellationToken cancellationToken)
     {
-        var identity = WorkerState.Identity
-            ?? throw new InvalidOperationException("This worker is not enrolled yet.");
+        var identity = RequireEnrolled();
         var settings = await settingsStore.LoadAsync(cancellationToken);
         return settings.LinkedClientId is null
             ? throw new InvalidOperationException("Link an account to this worker first.")
             : identity;
     }
+
+    private static WorkerIdentity RequireEnrolled()
+        => WorkerState.Identity ?? throw new InvalidOperationException("This worker is not enrolled yet.");
 
     private static ModelCompatibility CheckCompatibility(LocalModelOptions? model, HardwareSnapshot hardware)
     {
