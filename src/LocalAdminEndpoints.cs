@@ -30,10 +30,20 @@ public static class LocalAdminEndpoints
             try
             {
                 // The startup setting is applied before saving, so a failure here (for example
-                // access denied) leaves the stored settings unchanged and returns 400.
+                // access denied) leaves the stored settings unchanged and returns 400. When the
+                // store then refuses the settings, the stored startup setting is applied again.
+                var stored = await store.LoadAsync(cancellationToken);
                 startup.Apply(settings.StartWithWindows);
-                var saved = await store.SaveAsync(settings, cancellationToken);
-                return Results.Ok(saved);
+                try
+                {
+                    var saved = await store.SaveAsync(settings, cancellationToken);
+                    return Results.Ok(saved);
+                }
+                catch
+                {
+                    startup.Apply(stored.StartWithWindows);
+                    throw;
+                }
             }
             catch (Exception exception) when (exception is ArgumentException
                 or InvalidOperationException

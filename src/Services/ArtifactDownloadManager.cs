@@ -217,6 +217,9 @@ public sealed class ArtifactDownloadManager : IHostedService, IDisposable
             var hashMatches = await HasExpectedHashAsync(partialPath, ticket.Sha256, cancellationToken);
             if (!hashMatches)
             {
+                // A full-size partial with the wrong bytes cannot be resumed, so it is removed and
+                // the next attempt fetches the whole file again.
+                File.Delete(partialPath);
                 throw new InvalidDataException("The downloaded artifact SHA-256 does not match the approved value.");
             }
 

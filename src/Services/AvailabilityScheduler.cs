@@ -61,19 +61,23 @@ public sealed class AvailabilityScheduler
 
             foreach (var window in group)
             {
+                // The part of a window after midnight belongs to the day the window started on.
+                var windowStart = window.StartLocalTime > window.EndLocalTime && localNow.TimeOfDay < window.EndLocalTime
+                    ? localNow.AddDays(-1)
+                    : localNow;
                 if (window.ValidFrom.HasValue
-                    && localNow.Date < window.ValidFrom.Value.Date)
+                    && windowStart.Date < window.ValidFrom.Value.Date)
                 {
                     continue;
                 }
 
                 if (window.ValidUntil.HasValue
-                    && localNow.Date > window.ValidUntil.Value.Date)
+                    && windowStart.Date > window.ValidUntil.Value.Date)
                 {
                     continue;
                 }
 
-                if ((byte)localNow.DayOfWeek != window.DayOfWeek)
+                if ((byte)windowStart.DayOfWeek != window.DayOfWeek)
                 {
                     continue;
                 }

@@ -102,6 +102,11 @@ public sealed class DownloadTests
         var mismatch = await DownloadAsync(manager, ticket with { Sha256 = new string('0', 64) });
         Assert.Equal("Failed", mismatch.GetProperty("phase").GetString());
         Assert.Contains("SHA-256 does not match", mismatch.GetProperty("error").GetString());
+
+        // A full-size partial of other bytes fails the hash once; the retry fetches the file again.
+        File.WriteAllBytes(Path.Combine(models, "resume.gguf.partial"), new byte[1_500_000]);
+        Assert.Equal("Failed", (await DownloadAsync(manager, ticket)).GetProperty("phase").GetString());
+        Assert.Equal("Installed", (await DownloadAsync(manager, ticket)).GetProperty("phase").GetString());
     }
 
     private static async Task<JsonElement> DownloadAsync(ArtifactDownloadManager manager, ArtifactDownloadTicket ticket)

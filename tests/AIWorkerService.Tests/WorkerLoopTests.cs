@@ -81,10 +81,12 @@ public sealed class WorkerLoopTests
                 Exceptions = exception is null ? [] : [exception]
             }, utc, out _);
 
-        // A window from 22:00 to 06:00 crosses midnight; its end is exclusive.
+        // Monday's window from 22:00 to 06:00 runs into Tuesday morning, not Monday's; its end is
+        // exclusive.
         Assert.True(At(monday.AddHours(23.5), Night()));
-        Assert.True(At(monday.AddHours(5).AddMinutes(59), Night()));
-        Assert.False(At(monday.AddHours(6), Night()));
+        Assert.True(At(monday.AddDays(1).AddHours(5).AddMinutes(59), Night()));
+        Assert.False(At(monday.AddHours(5), Night()));
+        Assert.False(At(monday.AddDays(1).AddHours(6), Night()));
         Assert.False(At(monday.AddHours(12), Night()));
         Assert.True(At(monday.AddHours(12)));
         Assert.False(scheduler.IsAvailable(null, monday, out _));
@@ -100,6 +102,9 @@ public sealed class WorkerLoopTests
         var expired = Night();
         expired.ValidUntil = monday.AddDays(-1);
         Assert.False(At(monday.AddHours(23.5), expired));
+        var endsMonday = Night();
+        endsMonday.ValidUntil = monday;
+        Assert.True(At(monday.AddDays(1).AddHours(3), endsMonday));
 
         var closed = new WorkerScheduleException { ExceptionDate = monday, IsAvailable = false };
         Assert.False(At(monday.AddHours(23.5), Night(), closed));
