@@ -419,7 +419,7 @@ public sealed class ArtifactDownloadManager : IHostedService, IDisposable
         }
     }
 
-    private static async Task<bool> HasExpectedHashAsync(string path, string expectedSha256, CancellationToken cancellationToken)
+    internal static async Task<bool> HasExpectedHashAsync(string path, string expectedSha256, CancellationToken cancellationToken)
     {
         await using var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read,
