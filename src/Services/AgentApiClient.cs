@@ -226,8 +226,7 @@ public sealed class AgentApiClient
         }
 
         await EnsureSuccessAsync(response, cancellationToken);
-        var assignment = await response.Content.ReadFromJsonAsync<WorkEnvelope>(_jsonOptions, cancellationToken);
-        return assignment;
+        return await response.Content.ReadFromJsonAsync<WorkEnvelope>(_jsonOptions, cancellationToken);
     }
 
     public Task AcknowledgeAsync(WorkerIdentity identity, WorkEnvelope assignment, CancellationToken cancellationToken)

@@ -159,7 +159,7 @@ public sealed class ArtifactDownloadManager : IHostedService, IDisposable
             var finalPath = Path.GetFullPath(Path.Combine(modelRoot, fileName));
             // A trailing separator is added so that a sibling directory such as "models2" cannot
             // pass a prefix check against "models".
-            var requiredRootPrefix = Path.GetFullPath(settings.ModelDirectory)
+            var requiredRootPrefix = modelRoot
                 .TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!finalPath.StartsWith(requiredRootPrefix, StringComparison.OrdinalIgnoreCase))
             {
@@ -214,8 +214,7 @@ public sealed class ArtifactDownloadManager : IHostedService, IDisposable
             {
                 throw new InvalidDataException($"Downloaded {actualLength} bytes; expected {ticket.SizeBytes}.");
             }
-            var hashMatches = await HasExpectedHashAsync(partialPath, ticket.Sha256, cancellationToken);
-            if (!hashMatches)
+            if (!await HasExpectedHashAsync(partialPath, ticket.Sha256, cancellationToken))
             {
                 // A full-size partial with the wrong bytes cannot be resumed, so it is removed and
                 // the next attempt fetches the whole file again.

@@ -50,7 +50,7 @@ public static class CatalogueModelMapper
                 : ("llama.cpp", Path.GetFileNameWithoutExtension(fileName), fileName);
         }
 
-        foreach (var (Prefix, Runtime) in new[]
+        foreach (var (prefix, runtime) in new[]
                  {
                      ("ollama://", "Ollama"),
                      ("llamacpp://", "llama.cpp"),
@@ -58,16 +58,16 @@ public static class CatalogueModelMapper
                      ("comfyui://", "ComfyUI")
                  })
         {
-            if (!artifactUri.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
+            if (!artifactUri.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
             // The rest after the prefix is unescaped as a whole and used as the model name.
-            var modelName = Uri.UnescapeDataString(artifactUri[Prefix.Length..].Trim());
+            var modelName = Uri.UnescapeDataString(artifactUri[prefix.Length..].Trim());
             return string.IsNullOrWhiteSpace(modelName)
                 ? null
-                : (Runtime, modelName, null);
+                : (runtime, modelName, null);
         }
 
         return null;
