@@ -362,7 +362,13 @@ public sealed class AgentApiClient
     /// Reading that body is itself cancellable and can throw before the HttpRequestException is
     /// raised.
     /// </summary>
-    private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    private static Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+        => EnsureSuccessAsync(response, "API", cancellationToken);
+
+    /// <summary>
+    /// The same check for the local runtimes, whose name leads the message.
+    /// </summary>
+    internal static async Task EnsureSuccessAsync(HttpResponseMessage response, string serviceName, CancellationToken cancellationToken)
     {
         if (response.IsSuccessStatusCode)
         {
@@ -371,7 +377,7 @@ public sealed class AgentApiClient
 
         var responseContent = await response.Content.ReadAsStringAsync(cancellationToken);
         throw new HttpRequestException(
-            $"API returned {(int)response.StatusCode} {response.ReasonPhrase}: {responseContent}",
+            $"{serviceName} returned {(int)response.StatusCode} {response.ReasonPhrase}: {responseContent}",
             null,
             response.StatusCode);
     }

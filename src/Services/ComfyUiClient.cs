@@ -17,7 +17,7 @@ public sealed class ComfyUiClient(HttpClient httpClient, IOptions<ComfyUiOptions
     {
         using var response = await httpClient.PostAsJsonAsync(
             "prompt", new { prompt = graph, client_id = "AIWorkerService" }, cancellationToken);
-        await OpenAiCompatibleInferenceRunner.EnsureSuccessAsync(response, "ComfyUI", cancellationToken);
+        await AgentApiClient.EnsureSuccessAsync(response, "ComfyUI", cancellationToken);
         var body = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken);
         return body.GetProperty("prompt_id").GetString()
             ?? throw new InvalidOperationException("ComfyUI did not return a prompt id.");

@@ -20,7 +20,7 @@ public sealed class OllamaClient(HttpClient httpClient)
     public async Task PullAsync(string modelName, CancellationToken cancellationToken)
     {
         using var response = await httpClient.PostAsJsonAsync("api/pull", new { model = modelName, stream = false }, cancellationToken);
-        await OpenAiCompatibleInferenceRunner.EnsureSuccessAsync(response, "Ollama", cancellationToken);
+        await AgentApiClient.EnsureSuccessAsync(response, "Ollama", cancellationToken);
         var body = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken);
         var status = body.TryGetProperty("status", out var value) ? value.GetString() : null;
         if (status != "success")
@@ -32,7 +32,7 @@ public sealed class OllamaClient(HttpClient httpClient)
     public async Task<JsonElement> ChatAsync(string modelName, JsonArray messages, CancellationToken cancellationToken)
     {
         using var response = await httpClient.PostAsJsonAsync("api/chat", new { model = modelName, messages, stream = false }, cancellationToken);
-        await OpenAiCompatibleInferenceRunner.EnsureSuccessAsync(response, "Ollama", cancellationToken);
+        await AgentApiClient.EnsureSuccessAsync(response, "Ollama", cancellationToken);
         return await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken);
     }
 }

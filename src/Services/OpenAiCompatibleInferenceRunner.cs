@@ -47,7 +47,7 @@ public abstract class OpenAiCompatibleInferenceRunner : IInferenceRunner
             max_tokens = _defaultMaximumOutputTokens,
             stream = false
         }, cancellationToken);
-        await EnsureSuccessAsync(response, RuntimeName, cancellationToken);
+        await AgentApiClient.EnsureSuccessAsync(response, RuntimeName, cancellationToken);
         var body = await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken);
         stopwatch.Stop();
 
@@ -102,22 +102,5 @@ public abstract class OpenAiCompatibleInferenceRunner : IInferenceRunner
             outputTokens,
             durationMs,
             tokensPerSecond);
-    }
-
-    /// <summary>
-    /// Keeps the runtime's own error text in the exception, which the callers report.
-    /// </summary>
-    internal static async Task EnsureSuccessAsync(HttpResponseMessage response, string runtimeName, CancellationToken cancellationToken)
-    {
-        if (response.IsSuccessStatusCode)
-        {
-            return;
-        }
-
-        var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        throw new HttpRequestException(
-            $"{runtimeName} returned {(int)response.StatusCode} {response.ReasonPhrase}: {body}",
-            null,
-            response.StatusCode);
     }
 }
